@@ -186,29 +186,34 @@ namespace VelvoZa.PowerShell.Raltafen.Storage.Tests
             Run("Remove-VelvoZaVolume $c -Name v$u; Remove-VelvoZaHost $c -Name h$u");
         }
 
+        /// <summary>
+        /// A mapped object: without -Force the failure string and a CLIError, with it the success
+        /// string, after which the lookup finds nothing.
+        /// </summary>
+        private void AssertMappedRemovalNeedsForce(string remove, string failed, string removed, string lookup)
+        {
+            Run(MappedPair);
+            var refused = Run(remove);
+            Assert.Equal(failed, Assert.Single(refused.Out).BaseObject);
+            Assert.Equal("CLIError", ErrorId(Assert.Single(refused.Errors)));
+
+            Assert.Equal(removed, Assert.Single(Run(remove + " -Force").Out).BaseObject);
+            Assert.NotEmpty(Run(lookup).Errors);
+        }
+
         [Fact]
         public void RemoveVolume_MappedNeedsForce()
         {
-            Run(MappedPair);
-            var refused = Run("Remove-VelvoZaVolume $c -Name v$u");
-            Assert.Equal($"Failed to remove Vdisk: v{u}", Assert.Single(refused.Out).BaseObject);
-            Assert.Equal("CLIError", ErrorId(Assert.Single(refused.Errors)));
-
-            Assert.Equal($"Vdisk: v{u}, is removed successfully.", Assert.Single(Run("Remove-VelvoZaVolume $c -Name v$u -Force").Out).BaseObject);
-            Assert.NotEmpty(Run("Get-VelvoZaVolume $c -Name v$u").Errors);
+            AssertMappedRemovalNeedsForce("Remove-VelvoZaVolume $c -Name v$u", $"Failed to remove Vdisk: v{u}",
+                                          $"Vdisk: v{u}, is removed successfully.", "Get-VelvoZaVolume $c -Name v$u");
             Run("Remove-VelvoZaHost $c -Name h$u");
         }
 
         [Fact]
         public void RemoveHost_MappedNeedsForce()
         {
-            Run(MappedPair);
-            var refused = Run("Remove-VelvoZaHost $c -Name h$u");
-            Assert.Equal($"Failed to remove Host: h{u}", Assert.Single(refused.Out).BaseObject);
-            Assert.Equal("CLIError", ErrorId(Assert.Single(refused.Errors)));
-
-            Assert.Equal($"Host: h{u}, is removed successfully.", Assert.Single(Run("Remove-VelvoZaHost $c -Name h$u -Force").Out).BaseObject);
-            Assert.NotEmpty(Run("Get-VelvoZaHost $c -Name h$u").Errors);
+            AssertMappedRemovalNeedsForce("Remove-VelvoZaHost $c -Name h$u", $"Failed to remove Host: h{u}",
+                                          $"Host: h{u}, is removed successfully.", "Get-VelvoZaHost $c -Name h$u");
             Run("Remove-VelvoZaVolume $c -Name v$u");
         }
 
