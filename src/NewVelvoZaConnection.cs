@@ -1,9 +1,11 @@
 using System;
+using System.IO;
 using System.Text;
 using System.Linq;
 using System.Management.Automation;
 using System.Security;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using Renci.SshNet;
 
 namespace VelvoZa.PowerShell.Raltafen.Storage
@@ -78,10 +80,10 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
         /// </summary>
         protected override void ProcessRecord()
         {
+            SshClient sshClient = null;
             try
             {
                 WriteVerbose(CmdletName + " Enter");
-                SshClient sshClient;
                 if (!string.IsNullOrEmpty(UserName))
                 {
                     sshClient = new SshClient(ClusterIP, UserName, Password);
@@ -93,7 +95,8 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
                 
                 // The session is connected before it is wrapped, so the emitted connection is
                 // already open. A failed connect goes to the catch, and nothing is written to the
-                // pipeline.
+                // pipeline. The array's host key is checked first, see KnownHostKey.
+                sshClient.HostKeyReceived += (sender, e) => e.CanTrust = KnownHostKey(e.HostKeyName, e.HostKey);
                 sshClient.Connect();
                 VelvoZaConnection conn = new Raltafen.Storage.VelvoZaConnection(sshClient);
                 WriteVerbose(CmdletName + " Exit");
@@ -102,9 +105,58 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             catch (Exception ex)
             {
                 // Any failure, including a bad credential, is reported as a connection error. It
-                // is not rethrown.
+                // is not rethrown. The client is released.
+                sshClient?.Dispose();
                 WriteError(new ErrorRecord(ex, VelvoZaErrors.ID_ConnectionError, ErrorCategory.ConnectionError, null));
             }
+        }
+
+        /// <summary>
+        /// Checks the array's host key against the user's ~/.ssh/known_hosts, as ssh does, by
+        /// ClusterIP (plain or hashed entries) and key type: the same key is trusted and a
+        /// different one is refused. A key type not yet known for ClusterIP is added there and
+        /// trusted on this first use.
+        /// </summary>
+        private bool KnownHostKey(string keyType, byte[] hostKey)
+        {
+            string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh", "known_hosts");
+            string key = Convert.ToBase64String(hostKey);
+            bool known = false;
+            foreach (string line in File.Exists(file) ? File.ReadAllLines(file) : new string[0])
+            {
+                string[] fields = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                if (fields.Length >= 3 && fields[1] == keyType && fields[0].Split(',').Any(IsClusterIP))
+                {
+                    if (fields[2] == key)
+                    {
+                        return true;
+                    }
+                    known = true;
+                }
+            }
+            if (known)
+            {
+                return false;
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.AppendAllText(file, ClusterIP + " " + keyType + " " + key + "\n");
+            return true;
+        }
+
+        /// <summary>
+        /// A known_hosts name matches ClusterIP as written or hashed ("|1|salt|HMAC-SHA1").
+        /// </summary>
+        private bool IsClusterIP(string name)
+        {
+            string[] hashed = name.Split('|');
+            if (hashed.Length == 4 && hashed[1] == "1")
+            {
+                using (var hmac = new HMACSHA1(Convert.FromBase64String(hashed[2])))
+                {
+                    return Convert.ToBase64String(hmac.ComputeHash(Encoding.ASCII.GetBytes(ClusterIP))) == hashed[3];
+                }
+            }
+            return name == ClusterIP;
         }
 
         /// <summary>

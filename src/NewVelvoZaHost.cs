@@ -152,8 +152,8 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             {
                 WriteVerbose(CmdletName + " Enter");
                 // WinHostName is bound only in iscsiAutoConnect, so the target connection runs
-                // only in that set. It happens before mkhost, so a failed connection leaves no
-                // host created.
+                // only in that set. It happens before mkhost, so an exception there leaves no host
+                // created; failed remote steps are only reported.
                 if (Iscsiname != null && Iscsiname.Length > 0 && WinHostName != null) {
                     Conn.newAndConnectIscsiTarget(WinHostName, PsCredential, Portals);
                     WriteVerbose("setup iscsi connection complete");

@@ -649,30 +649,34 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             this.writeDebugInfo("get current TrustedHosts:" + oldTrustedHosts);
             // 2.设置本地主机TrustedHosts
             this.setTrustedHosts(winHostName);
-            
-            // 3.启动iscsi service
-            runRemotePSCmdlet(winHostName, psCredential, "Set-Service -Name msiscsi -StartupType Automatic");
-            this.writeDebugInfo(winHostName + ":" + "Set-Service -Name msiscsi -StartupType Automatic");
-            runRemotePSCmdlet(winHostName, psCredential, "Start-Service msiscsi");
-            this.writeDebugInfo(winHostName + ":" + "Start-Service msiscsi");
+            try
+            {
+                // 3.启动iscsi service
+                runRemotePSCmdlet(winHostName, psCredential, "Set-Service -Name msiscsi -StartupType Automatic");
+                this.writeDebugInfo(winHostName + ":" + "Set-Service -Name msiscsi -StartupType Automatic");
+                runRemotePSCmdlet(winHostName, psCredential, "Start-Service msiscsi");
+                this.writeDebugInfo(winHostName + ":" + "Start-Service msiscsi");
 
-            // 添加等待，否则Connect-IscsiTarget时会报错：The operation requires an iSCSI Initiator to be present.
-            System.Threading.Thread.Sleep(6000);
+                // 添加等待，否则Connect-IscsiTarget时会报错：The operation requires an iSCSI Initiator to be present.
+                System.Threading.Thread.Sleep(6000);
 
 
-            // 4.远程建立session(target与session的概念请参考百度)
-            discoverIscsiTarget(winHostName, psCredential, portalsArray);
-            // 5.连接target
-            this.writeDebugInfo("Connecting iscsiTarget...");
-            // Only targets that are not yet connected are piped to Connect-IscsiTarget, so running
-            // this again skips existing sessions.
-            runRemotePSCmdlet(winHostName, psCredential, "Get-IscsiTarget | where-object {$_.IsConnected -eq $False} | Connect-IscsiTarget");
-            this.writeDebugInfo("Connected iscsiTarget.");
-            this.writeDebugInfo("set TrustedHosts....");
-
-            // 恢复原TrustedHosts设置
-            this.setTrustedHosts(oldTrustedHosts);
-            this.writeDebugInfo("set TrustedHosts:" + oldTrustedHosts);
+                // 4.远程建立session(target与session的概念请参考百度)
+                discoverIscsiTarget(winHostName, psCredential, portalsArray);
+                // 5.连接target
+                this.writeDebugInfo("Connecting iscsiTarget...");
+                // Only targets that are not yet connected are piped to Connect-IscsiTarget, so running
+                // this again skips existing sessions.
+                runRemotePSCmdlet(winHostName, psCredential, "Get-IscsiTarget | where-object {$_.IsConnected -eq $False} | Connect-IscsiTarget");
+                this.writeDebugInfo("Connected iscsiTarget.");
+                this.writeDebugInfo("set TrustedHosts....");
+            }
+            finally
+            {
+                // 恢复原TrustedHosts设置(出错时也恢复)
+                this.setTrustedHosts(oldTrustedHosts);
+                this.writeDebugInfo("set TrustedHosts:" + oldTrustedHosts);
+            }
         }
 
         /// <summary>
@@ -733,7 +737,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
         {
             this.writeDebugInfo("Enter runRemotePSCmdlet");
             this.writeDebugInfo("scriptContent: " + scriptContent);
-            var runspace = RunspaceFactory.CreateRunspace();
+            using var runspace = RunspaceFactory.CreateRunspace();
             runspace.Open();
             Pipeline pipeline = runspace.CreatePipeline();
             Command myCommand = new Command("invoke-command");
@@ -751,7 +755,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             {
                 // 错误 error信息/cli命令
                 ErrorRecord er = new ErrorRecord(ex, VelvoZaErrors.ID_RunRemotePScmdletError, ErrorCategory.NotEnabled, null);
-                string errmsg = string.Format("runRemotePSCmdlet Failed. Host:" + winHostName + "; scriptContent: " + scriptContent + ";\r\n Exception:" + ex.ToString());
+                string errmsg = "runRemotePSCmdlet Failed. Host:" + winHostName + "; scriptContent: " + scriptContent + ";\r\n Exception:" + ex.ToString();
                 er.ErrorDetails = new ErrorDetails(errmsg);
                 this.writeErrorInfo(er);
             }
@@ -762,7 +766,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             {
                 // 错误 error信息/cli命令
                 ErrorRecord er = new ErrorRecord(new Exception("RunRemotePScmdlet Error"), VelvoZaErrors.ID_RunRemotePScmdletError, ErrorCategory.NotEnabled, null);
-                string errmsg = string.Format("runRemotePSCmdlet Error:" + pipeline.Error.Read());
+                string errmsg = "runRemotePSCmdlet Error:" + pipeline.Error.Read();
                 er.ErrorDetails = new ErrorDetails(errmsg);
                 this.writeErrorInfo(er);
             }
@@ -917,7 +921,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
         /// </summary>
         private string getTrustedHosts()
         {
-            var ps = new RunspaceInvoke();
+            using var ps = new RunspaceInvoke();
             string cmd = "Get-Item WSMan:\\localhost\\client\\TrustedHosts | select-object -property value";
             var psObjects = ps.Invoke(cmd);
             string value = "";
@@ -934,7 +938,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
         /// </summary>
         private void setTrustedHosts(string hostName)
         {
-            var ps = new RunspaceInvoke();
+            using var ps = new RunspaceInvoke();
             string cmd = "Set-ExecutionPolicy Unrestricted";
             ps.Invoke(cmd);
 
@@ -962,18 +966,18 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
                                                         };
 
             // FC WWPNs take precedence. iSCSI names are used only when no WWPN is given. Several
-            // values are joined with ':'. Example: {"a","b"} gives "-fcwwpn a:b".
+            // values are joined with ':' and quoted. Example: {"a","b"} gives -fcwwpn "a:b".
             if (fcwwpn != null && fcwwpn.Length>0)
             {
                 sshCmdList.Add("-fcwwpn");
                 string wwpns = string.Join(":", fcwwpn);
-                sshCmdList.Add(wwpns);
+                sshCmdList.Add(this.stringAddQuotation(wwpns));
             }
             else if (iscsiname != null && iscsiname.Length>0)
             {
                 sshCmdList.Add("-iscsiname");
                 string iscsinames = string.Join(":", iscsiname);
-                sshCmdList.Add(iscsinames);
+                sshCmdList.Add(this.stringAddQuotation(iscsinames));
             }
 
             if (!string.IsNullOrEmpty(opts))

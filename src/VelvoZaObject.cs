@@ -24,6 +24,8 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             return psObj;
         }
         public abstract String[] displayPropertySet { get; set; }
+        // A set given through a subclass's setter; while null, the subclass's own set is used.
+        protected String[] displayPropertySetValue;
     }
 
     public class Pool : VelvoZaObject
@@ -33,11 +35,11 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             get
             {
                 // A pool shows its id, name, capacity and free capacity by default.
-                return new[] { "id", "name", "capacity", "free_capacity" };
+                return this.displayPropertySetValue ?? new[] { "id", "name", "capacity", "free_capacity" };
             }
             set
             {
-                this.displayPropertySet = value;
+                this.displayPropertySetValue = value;
             }
         }
     }
@@ -47,11 +49,11 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
         {
             get
             {
-                return new[] { "id", "name", "status" };
+                return this.displayPropertySetValue ?? new[] { "id", "name", "status" };
             }
             set
             {
-                this.displayPropertySet = value;
+                this.displayPropertySetValue = value;
             }
         }
     }
@@ -61,11 +63,11 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
         {
             get
             {
-                return new[] { "id", "name", "mdisk_grp_name", "capacity" };
+                return this.displayPropertySetValue ?? new[] { "id", "name", "mdisk_grp_name", "capacity" };
             }
             set
             {
-                this.displayPropertySet = value;
+                this.displayPropertySetValue = value;
             }
         }
     }
@@ -77,11 +79,11 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             get
             {
                 // The host's id and name are shown next to the volume's ID, name and UID.
-                return new[] { "id", "name", "vdisk_id", "vdisk_name", "vdisk_UID" };
+                return this.displayPropertySetValue ?? new[] { "id", "name", "vdisk_id", "vdisk_name", "vdisk_UID" };
             }
             set
             {
-                this.displayPropertySet = value;
+                this.displayPropertySetValue = value;
             }
         }
     }
@@ -94,11 +96,11 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             {
                 // IP_address and IP_address_6 are listed separately, so both address columns are
                 // shown.
-                return new[] { "node_id", "IP_address", "IP_address_6", "state", "link_state" };
+                return this.displayPropertySetValue ?? new[] { "node_id", "IP_address", "IP_address_6", "state", "link_state" };
             }
             set
             {
-                this.displayPropertySet = value;
+                this.displayPropertySetValue = value;
             }
         }
     }
@@ -106,8 +108,8 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
     {
         public override string[] displayPropertySet
         {
-            get { return new[] {"id","name","iscsi_name"}; }
-            set { this.displayPropertySet = value; }
+            get { return this.displayPropertySetValue ?? new[] {"id","name","iscsi_name"}; }
+            set { this.displayPropertySetValue = value; }
         }
     }
 }

@@ -1,12 +1,13 @@
 // Stand-in for RunspaceInvoke of Windows PowerShell's System.Management.Automation, which
 // PowerShell 7 no longer has. Only what VelvoZaConnection calls: the constructor opens a new
-// runspace and Invoke(string) runs a script in it through PowerShell, returning its results.
+// runspace, Invoke(string) runs a script in it through PowerShell, returning its results, and
+// Dispose closes the runspace.
 using System.Collections.ObjectModel;
 using System.Management.Automation.Runspaces;
 
 namespace System.Management.Automation
 {
-    public class RunspaceInvoke
+    public class RunspaceInvoke : IDisposable
     {
         private readonly Runspace runspace;
 
@@ -23,6 +24,11 @@ namespace System.Management.Automation
                 ps.Runspace = runspace;
                 return ps.AddScript(script).Invoke();
             }
+        }
+
+        public void Dispose()
+        {
+            runspace.Dispose();
         }
     }
 }

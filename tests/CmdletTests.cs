@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
@@ -10,7 +11,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage.Tests
 {
     /// <summary>
     /// One runspace with the built module imported and $c connected to the array stand-in
-    /// (stubs/array/start must have run).
+    /// (stubs/array/start must have run). HOME is a new folder, so ~/.ssh/known_hosts starts empty.
     /// </summary>
     public sealed class ModuleFixture : IDisposable
     {
@@ -18,6 +19,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage.Tests
 
         public ModuleFixture()
         {
+            Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory().FullName);
             runspace.Open();
             string module = typeof(ModuleFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
                 .Single(a => a.Key == "ModulePath").Value!;
@@ -62,7 +64,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage.Tests
             long.Parse((string)Prop(Assert.Single(Run($"Get-VelvoZaPool $c -Name {pool}").Out), "free_capacity"));
 
         [Fact]
-        public void NewConnection_PasswordAndCredentialSetsListPools_WrongPasswordIsConnectionError()
+        public void NewConnection_PasswordAndCredentialSetsListPools_WrongPasswordOrHostKeyIsConnectionError()
         {
             Assert.Equal(2, Run("Get-VelvoZaPool (New-VelvoZaConnection 127.0.0.1 arrayuser arraypass)").Out.Count);
             Assert.Equal(2, Run("$cred = [pscredential]::new('arrayuser', (ConvertTo-SecureString arraypass -AsPlainText -Force));" +
@@ -71,6 +73,17 @@ namespace VelvoZa.PowerShell.Raltafen.Storage.Tests
             var wrong = Run("New-VelvoZaConnection 127.0.0.1 arrayuser wrong");
             Assert.Empty(wrong.Out);
             Assert.Equal("ConnectionError", ErrorId(Assert.Single(wrong.Errors)));
+
+            // The first connection recorded the array's host key; another key of that type is refused.
+            string knownHosts = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, ".ssh", "known_hosts");
+            string recorded = File.ReadAllText(knownHosts);
+            string[] entry = recorded.Split(' ');
+            Assert.Equal("127.0.0.1", entry[0]);
+            File.WriteAllText(knownHosts, $"{entry[0]} {entry[1]} {Convert.ToBase64String(new byte[51])}\n");
+            var impostor = Run("New-VelvoZaConnection 127.0.0.1 arrayuser arraypass");
+            File.WriteAllText(knownHosts, recorded);
+            Assert.Empty(impostor.Out);
+            Assert.Equal("ConnectionError", ErrorId(Assert.Single(impostor.Errors)));
         }
 
         [Fact]
@@ -134,7 +147,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage.Tests
         }
 
         [Fact]
-        public void NewHost_FcAndIscsiSets_TakenNameIsCliError()
+        public void NewHost_FcIscsiAndWinHostSets_TakenNameIsCliError()
         {
             PSObject fc = Assert.Single(Run("New-VelvoZaHost $c h$u -Fcwwpn 10000000$u,20000000$u").Out);
             Assert.Equal(new[] { "10000000" + u, "20000000" + u }, (string[])Prop(fc, "WWPN"));
@@ -142,7 +155,13 @@ namespace VelvoZa.PowerShell.Raltafen.Storage.Tests
             Assert.Equal(new[] { "iqn.2026-12.test:" + u }, (string[])Prop(iscsi, "iscsi_name"));
 
             Assert.Equal("CLIError", ErrorId(Assert.Single(Run("New-VelvoZaHost $c h$u -Fcwwpn 30000000$u").Errors)));
-            Run("Remove-VelvoZaHost $c -Name h$u; Remove-VelvoZaHost $c -Name i$u");
+
+            // Here (no WSMan) every remote step fails; each is reported and the host is still made.
+            var win = Run("New-VelvoZaHost $c w$u -Iscsiname \"iqn.2026-12.test:w$u\" -WinHostName winsrv " +
+                          "-PsCredential ([pscredential]::new('u', (ConvertTo-SecureString p -AsPlainText -Force)))");
+            Assert.Equal("w" + u, Prop(Assert.Single(win.Out), "name"));
+            Assert.All(win.Errors, e => Assert.Equal("RunRemotePScmdletError", ErrorId(e)));
+            Run("Remove-VelvoZaHost $c -Name h$u; Remove-VelvoZaHost $c -Name i$u; Remove-VelvoZaHost $c -Name w$u");
         }
 
         [Fact]
