@@ -71,7 +71,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             // 构造cli
             bool bolQueryAll;
             string sshCmd;
-            this.lsmdigkgrpCLI("", "", opts, out bolQueryAll, out sshCmd);
+            this.lsmdiskgrpCLI("", "", opts, out bolQueryAll, out sshCmd);
 
             this.writeDebugInfo("+++Execute CLI: " + sshCmd);
             var result = this.runSSH(sshCmd);
@@ -104,7 +104,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             // 构造cli
             bool bolQueryAll;
             string sshCmd;
-            this.lsmdigkgrpCLI(poolId, poolName, opts, out bolQueryAll, out sshCmd);
+            this.lsmdiskgrpCLI(poolId, poolName, opts, out bolQueryAll, out sshCmd);
 
             this.writeDebugInfo("+++Execute CLI: " + sshCmd);
             var result = this.runSSH(sshCmd);
@@ -126,14 +126,14 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
         }
 
         /// <summary>
-        /// 组装lsmdigkgrpCLI,解析cli输出
+        /// 组装lsmdiskgrpCLI,解析cli输出
         /// </summary>
         /// <param name="poolID"></param>
         /// <param name="poolName"></param>
         /// <param name="opts"></param>
         /// <param name="bolQueryAll"></param>
         /// <param name="sshCmd"></param>
-        private void lsmdigkgrpCLI(string poolID,
+        private void lsmdiskgrpCLI(string poolID,
                         string poolName,
                         string opts,
                         out bool bolQueryAll,
@@ -1418,9 +1418,9 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
 
             PSObject velvozaObj = velvozaObject.Get();
             List<string> vdisKCopyKeys = new List<string>();
-            List<PSObject> vdisKCopies = new List<PSObject>();
-            PSObject vdisKCopy = null;
-            bool bolIsVDSICopy = false;
+            List<PSObject> vdiskCopies = new List<PSObject>();
+            PSObject vdiskCopy = null;
+            bool bolIsVdiskCopy = false;
 
             List<PSObject> tiers = new List<PSObject>();
             PSObject tier = null;
@@ -1433,17 +1433,17 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
                     // never carry over from one copy to the next.
                     if (values[0].Equals("copy_id"))
                     {
-                        if (vdisKCopy != null)
+                        if (vdiskCopy != null)
                         {
-                            vdisKCopies.Add(vdisKCopy);
+                            vdiskCopies.Add(vdiskCopy);
                         }
-                        bolIsVDSICopy = true;
+                        bolIsVdiskCopy = true;
                         tiers.Clear();
-                        vdisKCopy = new PSObject();//写进新对象，后放到数组中，方便JSON2对象
-                        vdisKCopy.Properties.Add(new PSNoteProperty(values[0],
+                        vdiskCopy = new PSObject();//写进新对象，后放到数组中，方便JSON2对象
+                        vdiskCopy.Properties.Add(new PSNoteProperty(values[0],
                                                                     string.Join(" ", values, 1, values.Length - 1)));
                     }
-                    if (bolIsVDSICopy)
+                    if (bolIsVdiskCopy)
                     {
                         // Within a copy, a "tier" line starts a tier object and a "tier_capacity"
                         // line completes it. Any other tier_* line in between goes onto the copy
@@ -1465,12 +1465,12 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
                             
                             // The copy's "tier" property is rewritten after each completed tier,
                             // so it always holds every tier of this copy seen so far.
-                            vdisKCopy.Properties.Add(new PSNoteProperty("tier",
+                            vdiskCopy.Properties.Add(new PSNoteProperty("tier",
                                                                     tiers.ToArray()));//Tier是vdiskcopy的一部分
                         }
                         else
                         {//若是vdiskcopy中的其它属性
-                            vdisKCopy.Properties.Add(new PSNoteProperty(values[0],
+                            vdiskCopy.Properties.Add(new PSNoteProperty(values[0],
                                                                     string.Join(" ", values, 1, values.Length - 1)));
                         }
                     }
@@ -1497,15 +1497,15 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             }
 
             // The last copy has no following "copy_id" to close it, so it is added here.
-            if (vdisKCopy != null)
+            if (vdiskCopy != null)
             {
-                vdisKCopies.Add(vdisKCopy);
+                vdiskCopies.Add(vdiskCopy);
             }
 
-            if (vdisKCopies.Count>0)
+            if (vdiskCopies.Count>0)
             {
                 velvozaObj.Properties.Add(new PSNoteProperty("VdiskCopy",
-                                                                    vdisKCopies.ToArray()));//VdiskCopy是vdisk的一部分
+                                                                    vdiskCopies.ToArray()));//VdiskCopy是vdisk的一部分
             }
             return velvozaObj;
         }
@@ -1526,7 +1526,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             List<string> keys = new List<string>();
             for (int i = 0; i < lines.Length; i++)
             {
-                bool bolIsDuplicat = false;
+                bool bolIsDuplicate = false;
                 string[] values = lines[i].Split(delim.ToCharArray());
                 if (values.Length > 0)
                 {
@@ -1539,14 +1539,14 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
                         // Repeated keys are how per-tier fields arrive. Concatenating them keeps
                         // the tier values in the same order across tier, tier_mdisk_count,
                         // tier_capacity and tier_free_capacity.
-                        bolIsDuplicat = true;
+                        bolIsDuplicate = true;
                     }
 
                     if (values.Length == 1)
                     {
                         velvozaObj.Properties.Add(new PSNoteProperty(values[0], ""));
                     }
-                    else if (bolIsDuplicat)
+                    else if (bolIsDuplicate)
                     {
                         var strTmp = velvozaObj.Properties[values[0]].Value.ToString();
                         velvozaObj.Properties.Add(new PSNoteProperty(values[0], strTmp + " " + string.Join(" ", values, 1, values.Length - 1)));
@@ -1609,7 +1609,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
                                                 StringSplitOptions.RemoveEmptyEntries);
 
             PSObject velvozaObj = new Host().Get();
-            List<string> arrayTypeProterties = new List<string>() { "WWPN", "SAS_WWPN", "iscsi_name" };
+            List<string> arrayTypeProperties = new List<string>() { "WWPN", "SAS_WWPN", "iscsi_name" };
             for (int i = 0; i < lines.Length; i++)
             {
                 string[] values = lines[i].Split(delim.ToCharArray());
@@ -1619,7 +1619,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
                     {
                         velvozaObj.Properties.Add(new PSNoteProperty(values[0], ""));
                     }
-                    else if (arrayTypeProterties.Contains(values[0]))
+                    else if (arrayTypeProperties.Contains(values[0]))
                     {
                         if (velvozaObj.Properties[values[0]] == null)
                         {
