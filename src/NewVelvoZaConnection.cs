@@ -98,7 +98,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
                 // pipeline. The array's host key is checked first, see KnownHostKey.
                 sshClient.HostKeyReceived += (sender, e) => e.CanTrust = KnownHostKey(e.HostKeyName, e.HostKey);
                 sshClient.Connect();
-                VelvoZaConnection conn = new Raltafen.Storage.VelvoZaConnection(sshClient);
+                VelvoZaConnection conn = new VelvoZaConnection(sshClient);
                 WriteVerbose(CmdletName + " Exit");
                 base.WriteObject(conn);
             }

@@ -5,7 +5,6 @@ using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.Text.RegularExpressions;
 using Renci.SshNet;
-using VelvoZa.PowerShell.Raltafen.Storage;
 
 namespace VelvoZa.PowerShell.Raltafen.Storage
 {
@@ -809,22 +808,18 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
                                 // ignored.
                                 if (IP_address != "")
                                 {
-                                    string ip = IP_address;
-
-                                    portals.Add(ip);
+                                    portals.Add(IP_address);
 
                                     // 获取target
                                     string target = node.Properties["iscsi_name"].Value.ToString();
                                     targets.Add(target);
 
-                                    this.writeDebugInfo("Find iscsi Portal:" + ip);
+                                    this.writeDebugInfo("Find iscsi Portal:" + IP_address);
                                     this.writeDebugInfo("Find iscsi Target:" + target);
                                 }
                                 else if (IP_address_6 != "")
                                 {
-                                    string ipv6 = IP_address_6;
-
-                                    portals.Add(ipv6);
+                                    portals.Add(IP_address_6);
 
                                     // 获取target
                                     string target = node.Properties["iscsi_name"].Value.ToString();
@@ -1417,7 +1412,6 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
                                                 StringSplitOptions.RemoveEmptyEntries);
 
             PSObject velvozaObj = velvozaObject.Get();
-            List<string> vdisKCopyKeys = new List<string>();
             List<PSObject> vdiskCopies = new List<PSObject>();
             PSObject vdiskCopy = null;
             bool bolIsVdiskCopy = false;
