@@ -129,7 +129,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
                         ErrorRecord errorRecord = new ErrorRecord(new Exception("Query host Error"), VelvoZaErrors.ID_GeneralError, ErrorCategory.ObjectNotFound, null);
                         // The initiators are joined with spaces, so two values appear as "a b" in
                         // the message.
-                        String errorInfo = String.Format("No host can be found with Initiator: " + String.Join(" ", Initiator));
+                        String errorInfo = "No host can be found with Initiator: " + String.Join(" ", Initiator);
                         errorRecord.ErrorDetails = new ErrorDetails(errorInfo);
                         WriteError(errorRecord);
                     }

@@ -85,7 +85,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             else
             {
                 ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                string errmsg = string.Format("CLI Error in lsmdiskgrp(): " + sshCmd + "\n" + result.Error);
+                string errmsg = "CLI Error in lsmdiskgrp(): " + sshCmd + "\n" + result.Error;
                 er.ErrorDetails = new ErrorDetails(errmsg);
                 this.writeErrorInfo(er);
                 return null;
@@ -117,7 +117,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             else
             {
                 ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                string errmsg = string.Format("CLI Error in lsmdiskgrp(): " + sshCmd + "\n" + result.Error);
+                string errmsg = "CLI Error in lsmdiskgrp(): " + sshCmd + "\n" + result.Error;
                 er.ErrorDetails = new ErrorDetails(errmsg);
                 this.writeErrorInfo(er);
                 return null;
@@ -196,7 +196,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             {
                 // 错误 error信息/cli命令
                 ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                string errmsg = string.Format("CLI Error in lshost(): " + sshCmd + "\n" + result.Error);
+                string errmsg = "CLI Error in lshost(): " + sshCmd + "\n" + result.Error;
                 er.ErrorDetails = new ErrorDetails(errmsg);
                 this.writeErrorInfo(er);
                 return null;
@@ -231,7 +231,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             {
                 // 错误 error信息/cli命令
                 ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                string errmsg = string.Format("CLI Error in lshost(): " + sshCmd + "\n" + result.Error);
+                string errmsg = "CLI Error in lshost(): " + sshCmd + "\n" + result.Error;
                 er.ErrorDetails = new ErrorDetails(errmsg);
                 this.writeErrorInfo(er);
                 return null;
@@ -329,7 +329,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             {
                 // 错误 error信息/cli命令
                 ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                string errmsg = string.Format("CLI Error in lshost(): " + sshCmd + "\n" + result.Error);
+                string errmsg = "CLI Error in lshost(): " + sshCmd + "\n" + result.Error;
                 er.ErrorDetails = new ErrorDetails(errmsg);
                 this.writeErrorInfo(er);
                 return null;
@@ -404,7 +404,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             else
             {
                 ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                string errmsg = string.Format("CLI Error in lsvdisk(): " + sshCmd + "\n" + result.Error);
+                string errmsg = "CLI Error in lsvdisk(): " + sshCmd + "\n" + result.Error;
                 er.ErrorDetails = new ErrorDetails(errmsg);
                 this.writeErrorInfo(er);
                 return null;
@@ -434,7 +434,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             else
             {
                 ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                string errmsg = string.Format("CLI Error in lsvdisk(): " + sshCmd + "\n" + result.Error);
+                string errmsg = "CLI Error in lsvdisk(): " + sshCmd + "\n" + result.Error;
                 er.ErrorDetails = new ErrorDetails(errmsg);
                 this.writeErrorInfo(er);
                 return null;
@@ -517,7 +517,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             else
             {
                 ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                string errmsg = string.Format("CLI Error in lshostvdiskmap(): " + sshCmd + "\n" + result.Error);
+                string errmsg = "CLI Error in lshostvdiskmap(): " + sshCmd + "\n" + result.Error;
                 er.ErrorDetails = new ErrorDetails(errmsg);
                 this.writeErrorInfo(er);
                 return null;
@@ -578,7 +578,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
                 else
                 {
                     ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                    string errmsg = string.Format("Vdisk Create Failed: Failed to parse CLI output:\n command:" + sshCmd + "\nstdout:" + result.Result + "\nstderr:" + result.Error);
+                    string errmsg = "Vdisk Create Failed: Failed to parse CLI output:\n command:" + sshCmd + "\nstdout:" + result.Result + "\nstderr:" + result.Error;
                     er.ErrorDetails = new ErrorDetails(errmsg);
                     this.writeErrorInfo(er);
                     return null;
@@ -588,7 +588,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             else
             {
                 ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                string errmsg = string.Format("CLI Error in mkvdisk(): " + sshCmd + "\n" + result.Error);
+                string errmsg = "CLI Error in mkvdisk(): " + sshCmd + "\n" + result.Error;
                 er.ErrorDetails = new ErrorDetails(errmsg);
                 this.writeErrorInfo(er);
                 return null;
@@ -619,7 +619,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
                 else
                 {
                     ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                    string errmsg = string.Format("Host Create Failed: Failed to parse CLI output:\n command:" + sshCmd + "\nstdout:" + result.Result + "\nstderr:" + result.Error);
+                    string errmsg = "Host Create Failed: Failed to parse CLI output:\n command:" + sshCmd + "\nstdout:" + result.Result + "\nstderr:" + result.Error;
                     er.ErrorDetails = new ErrorDetails(errmsg);
                     this.writeErrorInfo(er);
                     return null;
@@ -628,7 +628,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             else
             {
                 ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                string errmsg = string.Format("CLI Error in mkhost(): " + sshCmd + "\n" + result.Error);
+                string errmsg = "CLI Error in mkhost(): " + sshCmd + "\n" + result.Error;
                 er.ErrorDetails = new ErrorDetails(errmsg);
                 this.writeErrorInfo(er);
                 return null;
@@ -855,7 +855,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             {
                 // 错误 error信息/cli命令
                 ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                string errmsg = string.Format("CLI Error in lsportip(): " + sshCmd + "\n" + result.Error);
+                string errmsg = "CLI Error in lsportip(): " + sshCmd + "\n" + result.Error;
                 er.ErrorDetails = new ErrorDetails(errmsg);
                 this.writeErrorInfo(er);
                 return null;
@@ -882,7 +882,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             {
                 // 错误 error信息/cli命令
                 ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                string errmsg = string.Format("CLI Error in lsnode(): " + sshCmd + "\n" + result.Error);
+                string errmsg = "CLI Error in lsnode(): " + sshCmd + "\n" + result.Error;
                 er.ErrorDetails = new ErrorDetails(errmsg);
                 this.writeErrorInfo(er);
                 return null;
@@ -1061,7 +1061,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
                 else
                 {
                     ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                    string errmsg = string.Format("VdiskHostMap Create Failed: Failed to parse CLI output:\n command:" + sshCmd + "\nstdout:" + result.Result + "\nstderr:" + result.Error);
+                    string errmsg = "VdiskHostMap Create Failed: Failed to parse CLI output:\n command:" + sshCmd + "\nstdout:" + result.Result + "\nstderr:" + result.Error;
                     er.ErrorDetails = new ErrorDetails(errmsg);
                     this.writeErrorInfo(er);
                     return false;
@@ -1070,7 +1070,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             else
             {
                 ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                string errmsg = string.Format("CLI Error in mkvdiskhostmap(): " + sshCmd + "\n" + result.Error);
+                string errmsg = "CLI Error in mkvdiskhostmap(): " + sshCmd + "\n" + result.Error;
                 er.ErrorDetails = new ErrorDetails(errmsg);
                 this.writeErrorInfo(er);
                 return false;
@@ -1139,7 +1139,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             else
             {
                 ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                string errmsg = string.Format("CLI Error in rmvdisk(): " + sshCmd + "\n" + result.Error);
+                string errmsg = "CLI Error in rmvdisk(): " + sshCmd + "\n" + result.Error;
                 er.ErrorDetails = new ErrorDetails(errmsg);
                 this.writeErrorInfo(er);
                 return false;
@@ -1163,7 +1163,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             else
             {
                 ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                string errmsg = string.Format("CLI Error in rmhost(): " + sshCmd + "\n" + result.Error);
+                string errmsg = "CLI Error in rmhost(): " + sshCmd + "\n" + result.Error;
                 er.ErrorDetails = new ErrorDetails(errmsg);
                 this.writeErrorInfo(er);
                 return false;
@@ -1242,7 +1242,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
             else
             {
                 ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                string errmsg = string.Format("CLI Error in rmvdiskhostmap(): " + sshCmd + "\n" + result.Error);
+                string errmsg = "CLI Error in rmvdiskhostmap(): " + sshCmd + "\n" + result.Error;
                 er.ErrorDetails = new ErrorDetails(errmsg);
                 this.writeErrorInfo(er);
                 return false;
@@ -1360,7 +1360,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage
                             if (values.Length != 1 || !string.IsNullOrEmpty(values[0]))
                             {
                                 ErrorRecord er = new ErrorRecord(new Exception("CLI Error"), VelvoZaErrors.ID_CliError, ErrorCategory.NotEnabled, null);
-                                string errmsg = string.Format("Unexpected CLI response: header/row mismatch.\n header: " + string.Join(" ", names) + " \n row: " + string.Join(" ", values) + "");
+                                string errmsg = "Unexpected CLI response: header/row mismatch.\n header: " + string.Join(" ", names) + " \n row: " + string.Join(" ", values);
                                 er.ErrorDetails = new ErrorDetails(errmsg);
                                 this.writeErrorInfo(er);
                             }

@@ -114,9 +114,9 @@ namespace VelvoZa.PowerShell.Raltafen.Storage.Tests
             Assert.Equal(wwpns, (string[])Prop(byId, "WWPN"));
             Assert.Equal("h" + u, Prop(Assert.Single(Run("Get-VelvoZaHost $c -Initiator 20000000$u,10000000$u").Out), "name"));
 
-            ErrorRecord none = Assert.Single(Run("Get-VelvoZaHost $c -Initiator a$u,b$u").Errors);
+            ErrorRecord none = Assert.Single(Run("Get-VelvoZaHost $c -Initiator a$u,\"{$u}\"").Errors);
             Assert.Equal(ErrorCategory.ObjectNotFound, none.CategoryInfo.Category);
-            Assert.Equal($"No host can be found with Initiator: a{u} b{u}", none.ErrorDetails.Message);
+            Assert.Equal($"No host can be found with Initiator: a{u} {{{u}}}", none.ErrorDetails.Message);
             Run("Remove-VelvoZaHost $c -Name h$u");
         }
 
@@ -246,7 +246,7 @@ namespace VelvoZa.PowerShell.Raltafen.Storage.Tests
         [Fact]
         public void Opts_TheArrayRefuses_IsCliError()
         {
-            Assert.Equal("CLIError", ErrorId(Assert.Single(Run("Get-VelvoZaPool $c -Opts '-bogus'").Errors)));
+            Assert.Equal("CLIError", ErrorId(Assert.Single(Run("Get-VelvoZaPool $c -Opts '-bogus{0}'").Errors)));
         }
     }
 }
